@@ -96,18 +96,24 @@ public sealed class State
     /// <summary>后台「发送」：上一轮到这一轮之间到点的，每个通道记一条日志。</summary>
     public void SendDue()
     {
+        var now = Calendar.NowBj;
+        SendDue(_lastSend, now);
+        _lastSend = now;
+    }
+
+    /// <summary>(from, to] 之间到点的各发一次（北京时间）。</summary>
+    public void SendDue(DateTime from, DateTime to)
+    {
         lock (Gate)
         {
-            var now = Calendar.NowBj;
             foreach (var r in Reminders.Where(x => x.Status == "active" && !x.Done))
             {
-                if (Calendar.NextMoment(r, _lastSend) is not { } m || m > now) continue;
+                if (Calendar.NextMoment(r, from) is not { } m || m > to) continue;
                 var acc = Accounts[r.User];
                 foreach (var ch in r.Notification)
                     Logs.Add(new LogRow(r.User, r.Title, ChannelText(ch), Ready(acc, ch), m.ToString("yyyy-MM-ddTHH:mm:ss")));
                 if (Calendar.IsOneOff(r)) r.Done = true;
             }
-            _lastSend = now;
         }
     }
 
