@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
     {
         ToggleCommand = new RelayCommand(ToggleVisible);
         OpenCommand = new RelayCommand(() => { AppWindow.Show(); Activate(); });
-        RefreshCommand = new RelayCommand(() => App.Store.LoadAsync(force: true));
+        RefreshCommand = new RelayCommand(() => App.Store.LoadAsync(full: true));
         QuitCommand = new RelayCommand(QuitApp);
         // The commands have no change notification, so they are assigned before the x:Bind
         // bindings are set up.

@@ -55,7 +55,7 @@ namespace DingdingReminder.App.Views
         private static readonly (ReminderType Type, string Icon, string Label)[] TypeDefs =
         {
             (ReminderType.Todo, "\uE8FB", "待办"),
-            (ReminderType.Anniversary, "\uE735", "纪念日"),
+            (ReminderType.Birthday, "\uE735", "纪念日"),
             (ReminderType.Annual, "\uE895", "周期"),
             (ReminderType.Weekly, "\uE787", "星期"),
             (ReminderType.Countdown, "\uE916", "倒计时"),
@@ -661,7 +661,7 @@ namespace DingdingReminder.App.Views
             PaintTypeGrid();
             TitleBox.PlaceholderText = _type switch
             {
-                ReminderType.Anniversary => "纪念什么？",
+                ReminderType.Birthday => "纪念什么？",
                 ReminderType.Countdown => "倒数什么？",
                 ReminderType.Health => "吃什么药 / 做什么",
                 _ => "要提醒什么？",
@@ -671,7 +671,7 @@ namespace DingdingReminder.App.Views
             DatePane.Visibility = _type is ReminderType.Todo or ReminderType.Countdown
                 ? Visibility.Visible : Visibility.Collapsed;
             DateLabel.Text = _type == ReminderType.Countdown ? "目标日期" : "哪一天";
-            BirthdayPane.Visibility = _type == ReminderType.Anniversary
+            BirthdayPane.Visibility = _type == ReminderType.Birthday
                 ? Visibility.Visible : Visibility.Collapsed;
             AnnualPane.Visibility = _type == ReminderType.Annual
                 ? Visibility.Visible : Visibility.Collapsed;
@@ -772,7 +772,7 @@ namespace DingdingReminder.App.Views
                     return new { date = iso };
                 case ReminderType.Countdown:
                     return new { target_date = iso };
-                case ReminderType.Anniversary:
+                case ReminderType.Birthday:
                 {
                     // No selection (-1) would give 0 here.
                     var m = MonthBox.SelectedIndex + 1;

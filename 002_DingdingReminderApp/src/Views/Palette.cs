@@ -34,12 +34,12 @@ public static class Palette
     /// </summary>
     public static SolidColorBrush Of(DingdingReminder.Core.ReminderType? t) => new(t switch
     {
-        DingdingReminder.Core.ReminderType.Event    => ColorHelper.FromArgb(0xFF, 0x3B, 0x8D, 0xFF), // --c-event    #3b8dff
-        DingdingReminder.Core.ReminderType.Daily    => ColorHelper.FromArgb(0xFF, 0xD9, 0x46, 0xEF), // --c-daily    #d946ef
+        DingdingReminder.Core.ReminderType.Todo     => ColorHelper.FromArgb(0xFF, 0x3B, 0x8D, 0xFF), // --c-event    #3b8dff
+        DingdingReminder.Core.ReminderType.Health   => ColorHelper.FromArgb(0xFF, 0xD9, 0x46, 0xEF), // --c-daily    #d946ef
         DingdingReminder.Core.ReminderType.Weekly   => ColorHelper.FromArgb(0xFF, 0x48, 0xBB, 0x78), // --c-weekly   #48bb78
-        DingdingReminder.Core.ReminderType.Monthly  => ColorHelper.FromArgb(0xFF, 0xED, 0x89, 0x36), // --c-monthly  #ed8936
-        DingdingReminder.Core.ReminderType.Lunar    => ColorHelper.FromArgb(0xFF, 0x9F, 0x7A, 0xEA), // --c-lunar    #9f7aea
-        DingdingReminder.Core.ReminderType.Holidays => ColorHelper.FromArgb(0xFF, 0x38, 0xB2, 0xAC), // --c-holidays #38b2ac
+        DingdingReminder.Core.ReminderType.Annual   => ColorHelper.FromArgb(0xFF, 0xED, 0x89, 0x36), // --c-monthly  #ed8936
+        DingdingReminder.Core.ReminderType.Birthday => ColorHelper.FromArgb(0xFF, 0x9F, 0x7A, 0xEA), // --c-lunar    #9f7aea
+        DingdingReminder.Core.ReminderType.Countdown => ColorHelper.FromArgb(0xFF, 0x38, 0xB2, 0xAC), // --c-holidays #38b2ac
         _ => ColorHelper.FromArgb(0xFF, 0x6C, 0x63, 0xFF), // --brand（总计）
     });
 }

@@ -93,7 +93,7 @@ public sealed partial class SettingsDialog : ContentDialog
             UpdateText.Text = "正在下载 " + m.Version + "…";
             await checker.PrepareAsync(m);
             // Any other stage leaves the "downloading" text in place.
-            if (checker.Stage == UpdateChecker.UpdateStage.ReadyApply)
+            if (checker.Stage == UpdateChecker.UpdateStage.Ready)
                 UpdateText.Text = "新版本已就位，点「立即重启」生效";
             else if (checker.Stage == UpdateChecker.UpdateStage.Failed)
                 UpdateText.Text = checker.StatusText;

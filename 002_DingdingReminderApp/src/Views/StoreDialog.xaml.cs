@@ -1,7 +1,6 @@
 using System.Text.Json;
 using DingdingReminder.App.Platform;
 using DingdingReminder.Core;
-using H.NotifyIcon.WinUI;
 using Microsoft.UI;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
