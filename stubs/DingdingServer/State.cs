@@ -11,7 +11,7 @@ public sealed class Rem
     public string User = "";
     public string Title = "";
     public string Type = "todo";
-    public JsonElement Config;
+    public JsonElement Config = JsonDocument.Parse("{}").RootElement;
     public int AdvanceDays;
     public string Time = "09:00";
     public string[] Notification = Array.Empty<string>();
