@@ -60,7 +60,8 @@ public sealed class FireSchedule
             yield return new DueMoment(r, At(date, time));
     }
 
-    private static IEnumerable<TimeOnly> Intervals(JsonElement cfg)
+    /// <summary>健康类 config.intervals 里认得出的时刻。</summary>
+    public static IEnumerable<TimeOnly> Intervals(JsonElement cfg)
     {
         if (cfg.ValueKind != JsonValueKind.Object || !cfg.TryGetProperty("intervals", out var iv) || iv.ValueKind != JsonValueKind.Array)
             yield break;

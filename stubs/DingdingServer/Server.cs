@@ -49,7 +49,6 @@ public static class Server
             }
         });
 
-        IResult Err(string message, int status = 400) => Results.Json(new { message }, statusCode: status);
         IResult Unauthorized() => Err("未登录", 401);
         // 认 token：返回账号，或 null（→ 401）
         Account? Who(HttpContext c)
@@ -255,23 +254,25 @@ public static class Server
     }
 
     /// <summary>把请求里的字段写进提醒；出错返回 400。创建时 title 和 type 必须有，修改时缺的保持原样。</summary>
+    /// <summary>出错的回答：{message}，ApiClient 把它变成 ApiException。</summary>
+    private static IResult Err(string message, int status = 400) => Results.Json(new { message }, statusCode: status);
+
     private static (IResult? Error, bool Sanitized) Apply(Rem r, JsonElement b, bool create)
     {
-        static IResult Bad(string message) => Results.Json(new { message }, statusCode: 400);
         bool sanitized = false;
         if (Calendar.Str(b, "title") is { } title)
         {
             (r.Title, sanitized) = State.Sanitize(title);
-            if (r.Title.Length == 0) return (Bad("提醒内容不能为空"), false);
+            if (r.Title.Length == 0) return (Err("提醒内容不能为空"), false);
         }
-        else if (create) return (Bad("提醒内容不能为空"), false);
+        else if (create) return (Err("提醒内容不能为空"), false);
         if (Calendar.Str(b, "type") is { } type)
         {
             if (type is not ("todo" or "birthday" or "annual" or "weekly" or "countdown" or "health"))
-                return (Bad($"不认识的提醒类型：{type}"), false);
+                return (Err($"不认识的提醒类型：{type}"), false);
             r.Type = type;
         }
-        else if (create) return (Bad("缺少提醒类型"), false);
+        else if (create) return (Err("缺少提醒类型"), false);
         if (b.TryGetProperty("config", out var cfg)) r.Config = cfg.Clone();
         if (b.TryGetProperty("advance_days", out var adv) && adv.TryGetInt32(out var n)) r.AdvanceDays = Math.Max(0, n);
         if (Calendar.Str(b, "time") is { } time) r.Time = time;

@@ -17,9 +17,8 @@ public sealed class RowVm
             : d == today.AddDays(1) ? "明天"
             : $"{d.Value.Month}月{d.Value.Day}日 {LunarLabel.WeekdayName(d.Value)}";
         // 健康类一天几次，Time 只是占位，显示它的时刻表。
-        var time = r.Type == ReminderType.Health && r.Config.ValueKind == System.Text.Json.JsonValueKind.Object
-                   && r.Config.TryGetProperty("intervals", out var iv) && iv.ValueKind == System.Text.Json.JsonValueKind.Array
-            ? string.Join(" ", iv.EnumerateArray().Select(x => x.ToString()))
+        var time = r.Type == ReminderType.Health
+            ? string.Join(" ", FireSchedule.Intervals(r.Config).Select(t => t.ToString("HH:mm")))
             : r.Time;
         When = $"{day} {time}".Trim();
         Badge = ReminderStore.ElapsedTextOf(r, today);
