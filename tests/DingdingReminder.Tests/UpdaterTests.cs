@@ -34,7 +34,7 @@ public class UpdaterTests
     // The "app": a script that writes which version of it was started.
     private static void WriteScript(string path, string version)
     {
-        File.WriteAllText(path, $"#!/bin/sh\necho {version} > started\n");
+        File.WriteAllText(path, $"#!/bin/sh\necho {version} > started.tmp && mv started.tmp started\n");
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 }
