@@ -62,6 +62,7 @@ public sealed class AuthStore
         {
             session = await _api.CreateSessionAsync(AppConfig.DeviceName, AppConfig.PlatformName, token);
         }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }   // a newer start or a logout took over
         catch (Exception e)
         {
             Log.W("login: create session FAILED " + e.GetType().Name + " " + e.Message);
@@ -96,6 +97,7 @@ public sealed class AuthStore
                 // Failed polls are retried until the deadline.
                 continue;
             }
+            if (token.IsCancellationRequested) return;   // cancelled while the poll returned
 
             Log.W($"poll: raw='{res.StatusRaw}' mapped={res.Status} hasToken={!string.IsNullOrEmpty(res.Token)}");
 
@@ -117,8 +119,8 @@ public sealed class AuthStore
                     return;
             }
         }
-        // This check leaves a LoggedIn or LoggedOut state set elsewhere unchanged.
-        if (State == AuthState.WaitingScan)
+        // This check leaves a LoggedIn or LoggedOut state set elsewhere, or a newer session's, unchanged.
+        if (!token.IsCancellationRequested && State == AuthState.WaitingScan)
         {
             Notice = "登录码已过期，请刷新";
             State = AuthState.LoggedOut;

@@ -78,6 +78,7 @@ public sealed class ReminderStore
             var active = _api.RemindersAsync(token, page: 1, pageSize: 100, ct);  // 待办/进行中：最多 100 条
             var done = _api.CompletedAsync(token, size: 60, ct);                  // 已办区：近 60 条（含已发送）
             await Task.WhenAll(active, done);
+            if (_auth.Token != token) return;   // 这期间退出/换了账号：不写回旧账号的数据
             // 待办区只留没完成的
             Items = active.Result.List.Where(x => !x.IsDone).ToList();
             Completed = done.Result.List;
@@ -86,8 +87,8 @@ public sealed class ReminderStore
             try { Stats = await _api.StatsAsync(token, ct); } catch { }
 
             // _slowAt is set before the slow calls run, so a failed slow pull waits the full 30
-            // minutes before it is tried again. MinValue makes the first load always do it.
-            if (full || DateTime.UtcNow - _slowAt > SlowGap)
+            // minutes before it is tried again. MinValue (also set by Reset) makes the first load always do it.
+            if (_auth.Token == token && (full || DateTime.UtcNow - _slowAt > SlowGap))
             {
                 _slowAt = DateTime.UtcNow;
                 try { var j = await _api.SendLogsAsync(token, ct: ct); Logs = ParseLogs(j); } catch { }
@@ -101,6 +102,7 @@ public sealed class ReminderStore
             }
         }
         catch (UnauthorizedException) { _auth.HandleUnauthorized(); }   // 未登录（或登录过期）→ 跳登录页
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { }   // 停了自动同步（退出登录），不算出错
         catch (Exception e) { ErrorText = e.Message; }
         finally { Loading = false; _gate.Release(); Notify(); }
     }
@@ -210,7 +212,7 @@ public sealed class ReminderStore
     {
         Items = Array.Empty<Reminder>(); Completed = Array.Empty<Reminder>(); Logs = Array.Empty<SendLog>();
         Holidays = Array.Empty<Holiday>(); Me = null; GrowthInfo = null; Stats = null;
-        Checkin = null; UsedDays = 0; ErrorText = null;
+        Checkin = null; UsedDays = 0; ErrorText = null; _slowAt = DateTime.MinValue;
     }
 
     /// ---- 派生分区（一页，无 Tab：对应 HomeGroups / groups(...) / AnniversaryCountdown）----

@@ -46,6 +46,37 @@ public class ReminderJobTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Login_cancelled_while_creating_the_session_leaves_the_newer_state()
+    {
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);   // takes the connection, never answers
+        silent.Start();
+        var auth = new AuthStore(new ApiClient($"http://127.0.0.1:{((System.Net.IPEndPoint)silent.LocalEndpoint).Port}/"), new MemoryTokens());
+        var first = auth.StartLoginAsync();
+        var second = auth.StartLoginAsync();   // a newer start cancels the first
+        await first;
+        Assert.Equal((AuthState.WaitingScan, null), (auth.State, auth.Notice));
+        auth.Logout();
+        await second;
+        Assert.Equal((AuthState.LoggedOut, null), (auth.State, auth.Notice));
+        silent.Stop();
+    }
+
+    [Fact]
+    public async Task Logout_then_login_again_reloads_the_account()
+    {
+        var (_, auth, store, _) = await server.LoggedInAsync();
+        (await server.PostAsync("stub/member?on=true", auth.Token)).EnsureSuccessStatusCode();
+        await store.LoadAsync(full: true);
+        Assert.True(store.IsMember);
+        auth.Logout();
+        await LoginWithPhoneAsync(auth, accept: true);   // another account, within 30 minutes
+        await store.LoadAsync();
+        store.StopAutoSync();
+        Assert.NotNull(store.Me);
+        Assert.False(store.IsMember);
+    }
+
+    [Fact]
     public async Task Load_fills_items_completed_stats_logs_holidays_me_and_used_days()
     {
         var (_, _, store, _) = await server.LoggedInAsync();

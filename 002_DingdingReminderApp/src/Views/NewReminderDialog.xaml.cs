@@ -235,6 +235,18 @@ namespace DingdingReminder.App.Views
                 if (cfg.TryGetProperty("month", out var mo) && mo.TryGetInt32(out var m1)) MonthBox.SelectedIndex = m1 - 1;
                 if (cfg.TryGetProperty("day", out var da) && da.TryGetInt32(out var d1)) DayBox.SelectedIndex = d1 - 1;
                 if (cfg.TryGetProperty("mode", out var mode) && mode.GetString() is { } wm) _weeklyMode = wm;
+                // 周期的月份/日期、自选星期：存着的数组替换默认值；每隔几天的间隔和起算日
+                LoadInts("months", _months); LoadInts("days", _days); LoadInts("weekdays", _weekdays);
+                if (cfg.TryGetProperty("interval", out var itv) && itv.ValueKind == JsonValueKind.Number && itv.TryGetInt32(out var n1)) IntervalBox.Value = n1;
+                if (cfg.TryGetProperty("anchor_date", out var an) && DateOnly.TryParse(an.GetString(), out var anchor))
+                    DatePick.Date = new DateTimeOffset(anchor.Year, anchor.Month, anchor.Day, 0, 0, 0, TimeSpan.FromHours(8));
+                void LoadInts(string name, HashSet<int> set)
+                {
+                    if (!cfg.TryGetProperty(name, out var arr) || arr.ValueKind != JsonValueKind.Array) return;
+                    set.Clear();
+                    foreach (var x in arr.EnumerateArray())
+                        if (x.ValueKind == JsonValueKind.Number && x.TryGetInt32(out var v)) set.Add(v);
+                }
                 // 纪念日种类
                 if (cfg.TryGetProperty("anniversary_kind", out var ak) && ak.GetString() is { } kind)
                     AnniKindBox.SelectedIndex = kind switch { "wedding" => 1, "love" => 2, "job" => 3, "other" => 4, _ => 0 };
@@ -706,6 +718,7 @@ namespace DingdingReminder.App.Views
             // user. It is shown as-is.
             try { config = BuildConfig(); }
             catch (Exception e) { Fail(e.Message); return; }
+            _channels.RemoveWhere(c => App.Store.ChannelBlock(c) is not null);   // 被拒的渠道画成没选，也就不提交
             if (_channels.Count == 0) { Fail("至少选一种提醒方式"); return; }
 
             // Health has its time row hidden and keeps its real times in the intervals array of
@@ -715,7 +728,8 @@ namespace DingdingReminder.App.Views
             // Clamped so an unselected combo (-1) still maps to a valid entry.
             var advance = AdvanceOptions[Math.Clamp(AdvanceBox.SelectedIndex, 0, AdvanceOptions.Length - 1)];
 
-            // The button stays disabled across the await so a second click cannot submit twice.
+            // The button stays disabled across the await, and after a save until the window
+            // closes, so a second click cannot submit twice.
             // When editing, the title is compared after trimming, so adding only spaces counts as
             // unchanged.
             CreateBtn.IsEnabled = false;
@@ -728,7 +742,7 @@ namespace DingdingReminder.App.Views
                 : await App.Store.CreateAsync(
                       title,
                       _type, config, advance, time, _channels.ToArray(), default);
-            CreateBtn.IsEnabled = true;
+            CreateBtn.IsEnabled = !ok;
 
             if (ok)
             {

@@ -559,6 +559,7 @@ public sealed partial class StoreDialog : Window
         _previewCts?.Cancel();
         var cts = new CancellationTokenSource();
         _previewCts = cts;
+        var values = Snapshot();   // copied here on the UI thread, where the form edits _values
         _ = Task.Run(async () =>
         {
             try
@@ -568,7 +569,7 @@ public sealed partial class StoreDialog : Window
                 await Task.Delay(400, cts.Token); // let the user finish typing
                 var token = App.Auth.Token;
                 if (string.IsNullOrEmpty(token) || _current is null) return;
-                var p = await App.Api.StorePreviewAsync(token, _current.Id, Snapshot(), cts.Token);
+                var p = await App.Api.StorePreviewAsync(token, _current.Id, values, cts.Token);
                 // A newer edit may have started while this request ran. In that case its result is
                 // dropped rather than overwriting the box.
                 if (cts.IsCancellationRequested) return;
