@@ -9,7 +9,7 @@ public sealed record HomeGroups(
     IReadOnlyList<Reminder> Upcoming,
     IReadOnlyList<AnniversaryCountdown> Anniversaries);
 
-/// <summary>An anniversary with its num-days and the celebrant's age.</summary>
+/// <summary>An anniversary with the days until it and the celebrant's age.</summary>
 public sealed record AnniversaryCountdown(Reminder Item, int Days, int Age);
 
 /// <summary>A per-type section on the type-grouped pages.</summary>

@@ -13,7 +13,7 @@ namespace DingdingReminder.App.Views;
 /// </summary>
 public sealed class SectionVm
 {
-    public SectionVm(TypeSection s, System.DateOnly today)
+    public SectionVm(TypeSection s, DateOnly today)
     {
         Label = s.Label;
         // Count text is fixed at construction, e.g. 3 items gives "3 条".
