@@ -17,7 +17,7 @@ public sealed class DpapiTokenStore : ITokenStore
     /// Read then returns null as if logged out.
     /// </summary>
     private static readonly byte[] Entropy = Encoding.UTF8.GetBytes("dingding-reminder.v1");
-    private static string Path0 => Path.Combine(
+    private static string TokenPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "DingdingReminder", "token.bin");
 
@@ -27,8 +27,8 @@ public sealed class DpapiTokenStore : ITokenStore
         {
             // Any failure here, including a file from another user or machine, is reported as no
             // token.
-            if (!File.Exists(Path0)) return null;
-            var cipher = File.ReadAllBytes(Path0);
+            if (!File.Exists(TokenPath)) return null;
+            var cipher = File.ReadAllBytes(TokenPath);
             var plain = ProtectedData.Unprotect(cipher, Entropy, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(plain);
         }
@@ -41,14 +41,14 @@ public sealed class DpapiTokenStore : ITokenStore
     /// </summary>
     public void Write(string token)
     {
-        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path0)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(TokenPath)!);
         var cipher = ProtectedData.Protect(Encoding.UTF8.GetBytes(token), Entropy, DataProtectionScope.CurrentUser);
-        File.WriteAllBytes(Path0, cipher);
+        File.WriteAllBytes(TokenPath, cipher);
     }
 
     public void Clear()
     {
         // Delete errors are swallowed, so a locked file may survive a Clear.
-        try { if (File.Exists(Path0)) File.Delete(Path0); } catch { }
+        try { if (File.Exists(TokenPath)) File.Delete(TokenPath); } catch { }
     }
 }
