@@ -90,7 +90,7 @@ public sealed partial class MainWindow : Window
         try { if (Tray is { } t) t.Visibility = Visibility.Collapsed; } catch { }
         try { Tray?.Dispose(); } catch { }
         try { Toast.Unregister(); } catch { }
-        try { Microsoft.UI.Xaml.Application.Current.Exit(); } catch { }
+        try { Application.Current.Exit(); } catch { }
         // Each teardown step above swallows its own failure so the later ones still run, and this
         // hard exit runs even if Application.Exit throws or returns.
         Environment.Exit(0);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using DingdingReminder.Core;
 using Microsoft.Windows.AppNotifications;
 using Microsoft.Windows.AppNotifications.Builder;
 
@@ -26,7 +27,7 @@ public static class Toast
         }
         catch (Exception ex)
         {
-            DingdingReminder.Core.Log.W("[toast] 注册失败：" + ex.Message);
+            Log.W("[toast] 注册失败：" + ex.Message);
             _ready = false;
         }
     }
@@ -44,7 +45,7 @@ public static class Toast
             var builder = new AppNotificationBuilder()
                 .AddText(title)
                 .AddText(body);
-            var logo = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "app-256.png");
+            var logo = Path.Combine(AppContext.BaseDirectory, "Assets", "app-256.png");
             if (File.Exists(logo)) builder.SetAppLogoOverride(new Uri(logo));
             // Toast audio is muted because the chime comes from DingPlayer, avoiding two sounds.
             builder.MuteAudio();
@@ -54,34 +55,34 @@ public static class Toast
         }
         catch (Exception ex)
         {
-            DingdingReminder.Core.Log.W("[toast] 发送失败：" + ex.Message);
+            Log.W("[toast] 发送失败：" + ex.Message);
         }
     }
 
     /// <summary>
     /// 设置页"测试通知"用的：延迟 5 秒再发，方便用户点过按钮后切走看效果（否则发的时候焦点还在设置窗口上，没法判断）。
     /// </summary>
-    public static async System.Threading.Tasks.Task SendTestAsync()
+    public static async Task SendTestAsync()
     {
-        if (!_ready) { DingdingReminder.Core.Log.W("[toast] 未注册，发不了测试通知"); return; }
+        if (!_ready) { Log.W("[toast] 未注册，发不了测试通知"); return; }
         try
         {
             var builder = new AppNotificationBuilder()
                 .AddText("叮叮提醒")
                 .AddText("这是一条测试通知，说明通知能正常弹出");
-            var logo = System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "app-256.png");
+            var logo = Path.Combine(AppContext.BaseDirectory, "Assets", "app-256.png");
             if (File.Exists(logo)) builder.SetAppLogoOverride(new Uri(logo));
             builder.MuteAudio();
             // Notification is built before the delay so build errors are logged immediately;
             // Enabled is not checked, letting a test run while reminders are off.
             var n = builder.BuildNotification();
-            await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(5));
+            await Task.Delay(TimeSpan.FromSeconds(5));
             AppNotificationManager.Default.Show(n);
             // Unlike Show, the panel setting is ignored here because a test never opens the panel.
             if (NotifyPrefs.Sound) DingPlayer.Play();
-            DingdingReminder.Core.Log.W("[toast] 测试通知已发送");
+            Log.W("[toast] 测试通知已发送");
         }
-        catch (Exception ex) { DingdingReminder.Core.Log.W("[toast] 测试通知失败：" + ex.Message); }
+        catch (Exception ex) { Log.W("[toast] 测试通知失败：" + ex.Message); }
     }
 
     public static void Unregister()

@@ -1,10 +1,11 @@
+using DingdingReminder.Core;
 using Microsoft.UI;
 using Microsoft.UI.Xaml.Media;
 
 namespace DingdingReminder.App.Views;
 
 /// <summary>
-/// 设计 token（与炉石版 src/tokens.js 一致）。WinUI 的 WindowsColor 没有这些值，
+/// 设计 token（与炉石版 src/tokens.js 一致）。WinUI 的 Colors 没有这些值，
 /// 所以集中放一份；Settings / Calendar / App 一律 Palette.Ink 这样取，别再自己写 Color.FromArgb。
 /// </summary>
 public static class Palette
@@ -32,14 +33,14 @@ public static class Palette
     /// Returns a new brush per call. Null and any type without its own case fall back to the brand
     /// colour, which the total/overall row relies on.
     /// </summary>
-    public static SolidColorBrush Of(DingdingReminder.Core.ReminderType? t) => new(t switch
+    public static SolidColorBrush Of(ReminderType? t) => new(t switch
     {
-        DingdingReminder.Core.ReminderType.Todo     => ColorHelper.FromArgb(0xFF, 0x3B, 0x8D, 0xFF), // --c-event    #3b8dff
-        DingdingReminder.Core.ReminderType.Health   => ColorHelper.FromArgb(0xFF, 0xD9, 0x46, 0xEF), // --c-daily    #d946ef
-        DingdingReminder.Core.ReminderType.Weekly   => ColorHelper.FromArgb(0xFF, 0x48, 0xBB, 0x78), // --c-weekly   #48bb78
-        DingdingReminder.Core.ReminderType.Annual   => ColorHelper.FromArgb(0xFF, 0xED, 0x89, 0x36), // --c-monthly  #ed8936
-        DingdingReminder.Core.ReminderType.Birthday => ColorHelper.FromArgb(0xFF, 0x9F, 0x7A, 0xEA), // --c-lunar    #9f7aea
-        DingdingReminder.Core.ReminderType.Countdown => ColorHelper.FromArgb(0xFF, 0x38, 0xB2, 0xAC), // --c-holidays #38b2ac
+        ReminderType.Todo     => ColorHelper.FromArgb(0xFF, 0x3B, 0x8D, 0xFF), // --c-event    #3b8dff
+        ReminderType.Health   => ColorHelper.FromArgb(0xFF, 0xD9, 0x46, 0xEF), // --c-daily    #d946ef
+        ReminderType.Weekly   => ColorHelper.FromArgb(0xFF, 0x48, 0xBB, 0x78), // --c-weekly   #48bb78
+        ReminderType.Annual   => ColorHelper.FromArgb(0xFF, 0xED, 0x89, 0x36), // --c-monthly  #ed8936
+        ReminderType.Birthday => ColorHelper.FromArgb(0xFF, 0x9F, 0x7A, 0xEA), // --c-lunar    #9f7aea
+        ReminderType.Countdown => ColorHelper.FromArgb(0xFF, 0x38, 0xB2, 0xAC), // --c-holidays #38b2ac
         _ => ColorHelper.FromArgb(0xFF, 0x6C, 0x63, 0xFF), // --brand（总计）
     });
 }

@@ -1,6 +1,7 @@
 using DingdingReminder.App.Platform;
 using DingdingReminder.Core;
 using Microsoft.UI.Text;
+using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 
@@ -24,36 +25,36 @@ public sealed partial class SettingsDialog : ContentDialog
         // Setting SelectedIndex raises OnSecondsChanged, so an unlisted stored value is written
         // back as 20.
         SecondsBox.SelectedIndex = idx >= 0 ? idx : 2;
-        PanelSecPane.Visibility = NotifyPrefs.Panel ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        PanelSecPane.Visibility = NotifyPrefs.Panel ? Visibility.Visible : Visibility.Collapsed;
         VersionText.Text = "v" + UpdateChecker.CurrentVersion;
         // With no scheduler the count shows as 0.
         PendingText.Text = $"{App.Scheduler?.PendingCount ?? 0} 条已排";
         UpdateText.Text = "";
     }
 
-    private void OnNotifyToggled(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnNotifyToggled(object sender, RoutedEventArgs e)
     {
         NotifyPrefs.Enabled = NotifySwitch.IsOn;
         SoundSwitch.IsEnabled = NotifySwitch.IsOn;
     }
 
-    private void OnSoundToggled(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnSoundToggled(object sender, RoutedEventArgs e)
         => NotifyPrefs.Sound = SoundSwitch.IsOn;
 
-    private async void OnTestNotify(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void OnTestNotify(object sender, RoutedEventArgs e)
     {
         PendingText.Text = "发送中…";
         await Toast.SendTestAsync();
         PendingText.Text = $"{App.Scheduler?.PendingCount ?? 0} 条已排";
     }
 
-    private void OnPanelToggled(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnPanelToggled(object sender, RoutedEventArgs e)
     {
         NotifyPrefs.Panel = PanelSwitch.IsOn;
-        PanelSecPane.Visibility = PanelSwitch.IsOn ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        PanelSecPane.Visibility = PanelSwitch.IsOn ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    private void OnSecondsChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs e)
+    private void OnSecondsChanged(object sender, SelectionChangedEventArgs e)
     {
         var idx = SecondsBox.SelectedIndex;
         // SelectedIndex is -1 when nothing is selected, so the bounds check keeps the stored value
@@ -62,17 +63,17 @@ public sealed partial class SettingsDialog : ContentDialog
             NotifyPrefs.PanelSeconds = SecOptions[idx];
     }
 
-    private void OnTryPanel(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnTryPanel(object sender, RoutedEventArgs e)
     {
         // Uses the saved seconds, so the preview always matches the current SecondsBox choice.
         var secs = NotifyPrefs.PanelSeconds;
         App.ShowAlert("这是一条示例提醒", $"{secs} 秒后自动消失", secs);
     }
 
-    private void OnLaunchToggled(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnLaunchToggled(object sender, RoutedEventArgs e)
         => NotifyPrefs.LaunchAtLogin = LaunchSwitch.IsOn;
 
-    private async void OnCheckUpdate(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private async void OnCheckUpdate(object sender, RoutedEventArgs e)
     {
         // The button stays disabled while a check or download runs, so a second click cannot start
         // another one.
@@ -105,16 +106,16 @@ public sealed partial class SettingsDialog : ContentDialog
         }
     }
 
-    private void OnCloseClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e) => Hide();
+    private void OnCloseClicked(object sender, RoutedEventArgs e) => Hide();
 
-    private void OnLogoutClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnLogoutClicked(object sender, RoutedEventArgs e)
     {
         App.Store.Reset();
         App.Auth.Logout();
         Hide();
     }
 
-    private void OnQuitClicked(object sender, Microsoft.UI.Xaml.RoutedEventArgs e)
+    private void OnQuitClicked(object sender, RoutedEventArgs e)
     {
         Hide();
         App.QuitApp();
