@@ -430,8 +430,8 @@ public sealed class ReminderStore
                 parsed = d2.ToUniversalTime();
             if (parsed is null) return 0;
             // 按北京自然日（UTC+8）算
-            double registerDay = Math.Floor((new DateTimeOffset(parsed.Value).ToUnixTimeSeconds() + 8 * 3600.0) / 86400.0);
-            double today = Math.Floor((double)DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 8 * 3600.0) / 86400.0;
+            double registerDay = Math.Floor((new DateTimeOffset(parsed.Value).ToUnixTimeSeconds() + BeijingClock.Offset.TotalSeconds) / 86400.0);
+            double today = Math.Floor((DateTimeOffset.UtcNow.ToUnixTimeSeconds() + BeijingClock.Offset.TotalSeconds) / 86400.0);
             // Both sides count whole UTC+8 day numbers. The same Beijing day gives 1 and the next
             // day gives 2, and the result is never below 1.
             return Math.Max(1, (int)(today - registerDay) + 1);

@@ -159,8 +159,8 @@ namespace DingdingReminder.App.Views
 
             // Dates use a fixed +8 hour offset to match BeijingClock. MinDate stops the picker
             // from offering days before today.
-            DatePick.Date = new DateTimeOffset(today.Year, today.Month, today.Day, 0, 0, 0, TimeSpan.FromHours(8));
-            DatePick.MinDate = new DateTimeOffset(today.Year, today.Month, today.Day, 0, 0, 0, TimeSpan.FromHours(8));
+            DatePick.Date = new DateTimeOffset(today.Year, today.Month, today.Day, 0, 0, 0, BeijingClock.Offset);
+            DatePick.MinDate = new DateTimeOffset(today.Year, today.Month, today.Day, 0, 0, 0, BeijingClock.Offset);
 
             TimePick.Time = new TimeSpan(9, 0, 0);
             HealthTimePick.Time = new TimeSpan(12, 0, 0);
@@ -223,9 +223,9 @@ namespace DingdingReminder.App.Views
                 // When a config holds both date and target_date, target_date wins because it is
                 // read second.
                 if (cfg.TryGetProperty("date", out var d) && DateOnly.TryParse(d.GetString(), out var date))
-                    DatePick.Date = new DateTimeOffset(date.Year, date.Month, date.Day, 0, 0, 0, TimeSpan.FromHours(8));
+                    DatePick.Date = new DateTimeOffset(date.Year, date.Month, date.Day, 0, 0, 0, BeijingClock.Offset);
                 if (cfg.TryGetProperty("target_date", out var t) && DateOnly.TryParse(t.GetString(), out var tg))
-                    DatePick.Date = new DateTimeOffset(tg.Year, tg.Month, tg.Day, 0, 0, 0, TimeSpan.FromHours(8));
+                    DatePick.Date = new DateTimeOffset(tg.Year, tg.Month, tg.Day, 0, 0, 0, BeijingClock.Offset);
                 // is_lunar counts as true for JSON true or a nonzero number that fits in a byte.
                 // Anything else is false: false, a string, or 300, because TryGetByte fails for
                 // 300.
@@ -239,7 +239,7 @@ namespace DingdingReminder.App.Views
                 LoadInts("months", _months); LoadInts("days", _days); LoadInts("weekdays", _weekdays);
                 if (cfg.TryGetProperty("interval", out var itv) && itv.ValueKind == JsonValueKind.Number && itv.TryGetInt32(out var n1)) IntervalBox.Value = n1;
                 if (cfg.TryGetProperty("anchor_date", out var an) && DateOnly.TryParse(an.GetString(), out var anchor))
-                    DatePick.Date = new DateTimeOffset(anchor.Year, anchor.Month, anchor.Day, 0, 0, 0, TimeSpan.FromHours(8));
+                    DatePick.Date = new DateTimeOffset(anchor.Year, anchor.Month, anchor.Day, 0, 0, 0, BeijingClock.Offset);
                 void LoadInts(string name, HashSet<int> set)
                 {
                     if (!cfg.TryGetProperty(name, out var arr) || arr.ValueKind != JsonValueKind.Array) return;
