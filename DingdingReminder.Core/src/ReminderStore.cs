@@ -145,7 +145,7 @@ public sealed class ReminderStore
         catch { await LoadAsync(ct); }
     }
 
-    /// 编辑一条提醒（阶段 5）；成功→重拉、返回 true；失败→报错、返回 false（对应 edit(...)）。
+    /// 编辑一条提醒；成功→重拉、返回 true；失败→报错、返回 false（对应 edit(...)）。
     public async Task<bool> EditAsync(Reminder r, string title, object? config, int? advanceDays,
                                       string time, string[] notification, CancellationToken ct = default)
     {
@@ -162,7 +162,7 @@ public sealed class ReminderStore
         catch (Exception e) { ErrorText = e.Message; Notify(); return false; }
     }
 
-    /// ---- 后台/前台（阶段 8.5、决策 D-7；对应 setForeground / startAutoSync / stopAutoSync）----
+    /// ---- 后台/前台（对应 setForeground / startAutoSync / stopAutoSync）----
 
     public bool Foreground
     {
@@ -171,7 +171,7 @@ public sealed class ReminderStore
         set { if (_foreground != value) { _foreground = value; if (value) _ = LoadAsync(); } }
     }
 
-    /// 自动同步：前台 60s 拉一次 / 恢复即拉，后台 5 分钟（免 T1 唤醒醒不来）。
+    /// 自动同步：前台 60s 拉一次 / 恢复即拉，后台 5 分钟（免唤醒醒不来）。
     public void StartAutoSync(TimeSpan? interval = null)
     {
         // Cancels any earlier loop so that only one sync loop ever runs. A given interval replaces
@@ -382,7 +382,7 @@ public sealed class ReminderStore
     /// 首页右侧小徽章（对应 Reminder.elapsedText）：节日（非公历口径）/ 没到这一年的生日 / 日期解析不了为空。
     public static string ElapsedTextOf(Reminder r, DateOnly today)
     {
-        if (!string.IsNullOrEmpty(r.ElapsedText)) return r.ElapsedText!;
+        if (!string.IsNullOrEmpty(r.ElapsedText)) return r.ElapsedText;
         try
         {
             var cfg = r.Config;
